@@ -17,6 +17,9 @@ interface ITipInvocation
     void Toggle(IntPtr hwnd);
 }
 
+[ComImport, Guid("4ce576fa-83dc-4f88-951c-9d0782b4e376")]
+class UIHostNoLaunch { }
+
 class ShowKeyboard
 {
     const uint MONITOR_DEFAULTTOPRIMARY = 1;
