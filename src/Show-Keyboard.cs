@@ -160,7 +160,7 @@ class ShowKeyboard
             GetWindowThreadProcessId(hwnd, out pid);
             foreach (Process h in hosts)
             {
-                if (h.Id != (long)pid || !IsReallyVisible(hwnd)) continue;
+                if (h.Id != pid || !IsReallyVisible(hwnd)) continue;
                 int cloaked;
                 // If the cloak state can't be read (nonzero HRESULT), the window is treated as not
                 // visible. The size 4 is the byte size of the int out value.
