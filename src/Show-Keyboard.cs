@@ -202,7 +202,7 @@ class ShowKeyboard
         }
 
         FindWindow("IPTip_Main_Window", null);
-        IntPtr osk0 = FindWindow("OSKMainClass", null);
+        IntPtr existingOsk = FindWindow("OSKMainClass", null);
 
         if (IsTouchKeyboardVisible())
         {
@@ -212,9 +212,9 @@ class ShowKeyboard
 
         // An osk window that is already visible is re-docked, in case the foreground monitor or
         // fullscreen state has changed.
-        if (IsReallyVisible(osk0))
+        if (IsReallyVisible(existingOsk))
         {
-            DockBottom(osk0);
+            DockBottom(existingOsk);
             Log("already visible (osk)");
             return 0;
         }
